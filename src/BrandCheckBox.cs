@@ -1,0 +1,2 @@
+using System.Windows.Forms;
+class BrandCheckBox : CheckBox { }
