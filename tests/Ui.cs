@@ -33,7 +33,7 @@ static class Ui
     }
     /// <summary>
     /// Makes the form and runs it as Program does, calling shown when it first appears. Dialogs are
-    /// closed as they open and their captions collected. Returns the exit code the form set.
+    /// closed as they open and their captions collected, then the window. Returns the exit code the form set.
     /// </summary>
     public static int Run(Func<InstallerForm> make, Action<InstallerForm> shown = null, List<string> dialogs = null)
     {
@@ -43,7 +43,14 @@ static class Ui
             var form = make();
             if (shown != null) form.Shown += (s, e) => shown(form);
             var closer = new System.Windows.Forms.Timer { Interval = 200 };
-            closer.Tick += (s, e) => { foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) { if (dialogs != null) dialogs.Add(other.Text); other.Close(); } };
+            bool dismissed = false;
+            closer.Tick += (s, e) =>
+            {
+                var others = Application.OpenForms.Cast<Form>().Where(f => f != form).ToList();
+                foreach (var other in others) { if (dialogs != null) dialogs.Add(other.Text); other.Close(); dismissed = true; }
+                // A window that stays open after its dialog is closed as a user would.
+                if (others.Count == 0 && dismissed) form.Close();
+            };
             closer.Start();
             Application.Run(form);
             closer.Dispose();
