@@ -20,9 +20,10 @@ dotnet build -v q -nologo "$root/stubs/Setup" -o "$work/setup" >/dev/null
 dotnet build -v q -nologo "$root/stubs/ReleaseServer" -o "$run/server" >/dev/null
 cp "$work/setup/Setup.exe" "$work/package/$entry"
 (cd "$work/package" && python3 -m zipfile -c "$work/package.zip" "$entry")
-# A self-signed certificate for localhost, trusted by Mono's HttpClient.
+# A self-signed certificate for localhost, trusted by Mono's HttpClient. cert-sync makes the user
+# store hold just this certificate; a subject of its own keeps it apart from one made by another copy.
 if [ ! -f "$run/cert.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=localhost/O=stand-in $(date +%s%N)" -addext subjectAltName=DNS:localhost \
     -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
 fi
 cert-sync --quiet --user "$run/cert.pem"
