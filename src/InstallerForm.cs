@@ -547,6 +547,11 @@ class InstallerForm : Form
             }
     }
     /// <summary>
+    /// The uninstall key, marker file and display and shortcut name that InstallOperations writes and
+    /// UninstallOperations removes.
+    /// </summary>
+    const string OperationsKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations", OperationsMarker = ".veldaro-operations", OperationsName = "工某运维端";
+    /// <summary>
     /// Replaces the installed operations edition by building a complete staged copy, then swapping
     /// it in with two directory moves. The previous copy is restored if the swap fails.
     /// </summary>
@@ -563,7 +568,7 @@ class InstallerForm : Form
         string generation = Guid.NewGuid().ToString("N"), staged = destination + ".staging-" + generation, previous = destination + ".previous-" + generation;
         // A non-empty destination is accepted only if it holds the marker file written by an
         // earlier install.
-        if (Directory.Exists(destination) && Directory.GetFileSystemEntries(destination).Length > 0 && !File.Exists(Path.Combine(destination, ".veldaro-operations"))) throw new Exception("安装目录包含其他文件，请先移走这些文件后重试");
+        if (Directory.Exists(destination) && Directory.GetFileSystemEntries(destination).Length > 0 && !File.Exists(Path.Combine(destination, OperationsMarker))) throw new Exception("安装目录包含其他文件，请先移走这些文件后重试");
         long required = 0;
         foreach (var file in Directory.GetFiles(extracted, "*", SearchOption.AllDirectories)) required = checked(required + new FileInfo(file).Length);
         // Space needed is the payload size plus this executable plus a 64 MiB margin.
@@ -583,7 +588,7 @@ class InstallerForm : Form
         // UninstallString runs with --uninstall.
         File.Copy(System.Windows.Forms.Application.ExecutablePath, Path.Combine(staged, "卸载工某运维端.exe"), true);
         // The marker holds the installed version and allows this folder to be reused next time.
-        File.WriteAllText(Path.Combine(staged, ".veldaro-operations"), config.version);
+        File.WriteAllText(Path.Combine(staged, OperationsMarker), config.version);
         if (Directory.Exists(previous)) Directory.Delete(previous, true);
         bool moved = false;
         try
@@ -600,16 +605,35 @@ class InstallerForm : Form
         }
         // Registration, shortcuts and launch are skipped in acceptance mode.
         if (config.acceptanceRoot == null)
-        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations"))
+        using (var key = Registry.CurrentUser.CreateSubKey(OperationsKey))
         {
-            key.SetValue("DisplayName", "工某运维端"); key.SetValue("DisplayVersion", config.version); key.SetValue("Publisher", "Veldaro");
+            key.SetValue("DisplayName", OperationsName); key.SetValue("DisplayVersion", config.version); key.SetValue("Publisher", "Veldaro");
             key.SetValue("InstallLocation", destination); key.SetValue("UninstallString", "\"" + Path.Combine(destination, "卸载工某运维端.exe") + "\" --uninstall");
             key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1);
-            Shortcuts(Path.Combine(destination, config.entry), "工某运维端", destination, desktop);
+            Shortcuts(Path.Combine(destination, config.entry), OperationsName, destination, desktop);
             System.Diagnostics.Process.Start(Path.Combine(destination, config.entry));
         }
         // Removing the previous copy is best-effort; a leftover backup does not fail the install.
         try { if (Directory.Exists(previous)) Directory.Delete(previous, true); } catch { }
+    }
+    /// <summary>
+    /// Removes the registered operations edition (--uninstall): closes its running entry program as the
+    /// installer does, then removes its shortcuts, the folder that holds the marker and the key.
+    /// </summary>
+    public static void UninstallOperations(string entry)
+    {
+        string location;
+        using (var key = Registry.CurrentUser.OpenSubKey(OperationsKey)) location = key == null ? null : key.GetValue("InstallLocation") as string;
+        if (location == null || !File.Exists(Path.Combine(location, OperationsMarker))) throw new Exception("未找到已安装的工某运维端");
+        CloseInstalledOperations(Path.Combine(location, entry));
+        foreach (var root in new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) })
+            if (File.Exists(Path.Combine(root, OperationsName + ".lnk"))) File.Delete(Path.Combine(root, OperationsName + ".lnk"));
+        // Windows keeps the running uninstaller's own file locked, so there a command started as it
+        // exits removes the rest of the folder.
+        try { Directory.Delete(location, true); }
+        catch (Exception) when (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c ping -n 3 localhost >nul & rmdir /s /q \"" + location + "\"") { CreateNoWindow = true, UseShellExecute = false }); }
+        Registry.CurrentUser.DeleteSubKeyTree(OperationsKey, false);
     }
     /// <summary>
     /// Finds processes with the same name whose main module path equals the executable. Processes

@@ -15,6 +15,13 @@ static class Program
         using (var stream = typeof(Program).Assembly.GetManifestResourceStream("release.json"))
         using (var reader = new StreamReader(stream))
             config = new JavaScriptSerializer().Deserialize<ReleaseConfig>(reader.ReadToEnd());
+        // The registered uninstaller (卸载工某运维端.exe --uninstall) removes the operations edition.
+        if (Array.IndexOf(args, "--uninstall") >= 0)
+        {
+            try { InstallerForm.UninstallOperations(config.entry); }
+            catch (Exception error) { BrandDialog.Show(null, error.Message, "工某运维端卸载", MessageBoxButtons.OK); Environment.Exit(1); }
+            Environment.Exit(0);
+        }
         bool automatic = false;
         // --auto installs as soon as the window appears; the acceptance flags turn on an acceptance run.
         foreach (var arg in args)

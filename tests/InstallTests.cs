@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Linq;
@@ -58,6 +59,21 @@ public class InstallTests
             Assert.False(File.Exists(Path.Combine(root, "old.txt")));
             Assert.True(File.Exists(Path.Combine(root, ".veldaro-operations")));
             Assert.Equal(new[] { root }, Directory.GetDirectories(release.folder));
+        }
+    }
+    [Fact]
+    public void UninstallRemovesTheRegisteredFolderAndKey()
+    {
+        const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations";
+        using (var release = new Release("operations", null, new[] { Operations }))
+        {
+            var root = Path.Combine(release.folder, "accept");
+            Assert.Equal(0, Ui.Run(() => new InstallerForm(release.Config("operations", root, Operations), true)));
+            using (var registered = Registry.CurrentUser.CreateSubKey(key)) registered.SetValue("InstallLocation", root);
+            InstallerForm.UninstallOperations(Operations);
+            Assert.False(Directory.Exists(root));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(key));
+            Assert.Equal("未找到已安装的工某运维端", Assert.Throws<Exception>(() => InstallerForm.UninstallOperations(Operations)).Message);
         }
     }
     [Fact]
