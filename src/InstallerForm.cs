@@ -20,6 +20,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.IO.Compression;
+using System.Linq;
 /// <summary>
 /// All UI work, network access and file operations share the one stop token and the state flags
 /// declared below.
@@ -626,8 +627,8 @@ class InstallerForm : Form
         using (var key = Registry.CurrentUser.OpenSubKey(OperationsKey)) location = key == null ? null : key.GetValue("InstallLocation") as string;
         if (location == null || !File.Exists(Path.Combine(location, OperationsMarker))) throw new Exception("未找到已安装的工某运维端");
         CloseInstalledOperations(Path.Combine(location, entry));
-        foreach (var root in new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) })
-            if (File.Exists(Path.Combine(root, OperationsName + ".lnk"))) File.Delete(Path.Combine(root, OperationsName + ".lnk"));
+        foreach (var link in ShortcutRoots().Select(root => Path.Combine(root, OperationsName + ".lnk")))
+            if (File.Exists(link)) File.Delete(link);
         // Windows keeps the running uninstaller's own file locked, so there a command started as it
         // exits removes the rest of the folder.
         try { Directory.Delete(location, true); }
@@ -675,7 +676,12 @@ class InstallerForm : Form
         try { Type type = Type.GetTypeFromProgID("WScript.Shell"); dynamic shell = Activator.CreateInstance(type);
         // The Start Menu Programs folder is always used. The Desktop entry is skipped by comparing
         // paths when desktop is false.
-        var roots = new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
+        var roots = ShortcutRoots();
         foreach (var root in roots) { if (!desktop && root == Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)) continue; dynamic link = shell.CreateShortcut(Path.Combine(root, name + ".lnk")); link.TargetPath = executable; link.WorkingDirectory = directory; link.Save(); } } catch { }
     }
+    /// <summary>
+    /// The folders that Shortcuts writes to and the uninstall clears: the Start Menu's Programs folder
+    /// and the Desktop.
+    /// </summary>
+    static string[] ShortcutRoots() { return new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) }; }
 }

@@ -11,7 +11,7 @@ public class InstallTests
 {
     const string Operations = "工某运维端.exe";
     static readonly string[] Setup = { "setup.exe" };
-    static string Nested(string root) { return Path.Combine(root, "veldaro-windows-client-acceptance", "online-bootstrap", "install"); }
+    internal static string Nested(string root) { return Path.Combine(root, "veldaro-windows-client-acceptance", "online-bootstrap", "install"); }
     [Fact]
     public void UserInteractiveHandsOffToSetupAndMirrorsItsExitCode()
     {

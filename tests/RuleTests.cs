@@ -41,7 +41,7 @@ public class RuleTests
         {
             var root = Path.Combine(release.folder, "accept");
             var config = release.Config("user", root, "setup.exe");
-            var cache = InstallerStorage.CacheDirectory(Path.Combine(root, "veldaro-windows-client-acceptance", "online-bootstrap", "install"), "user", "1.4.2", config.sha256);
+            var cache = InstallerStorage.CacheDirectory(InstallTests.Nested(root), "user", "1.4.2", config.sha256);
             var bytes = File.ReadAllBytes(release.zip);
             // Half of the archive is already on disk: only the rest is asked for.
             Directory.CreateDirectory(cache);
