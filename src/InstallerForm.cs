@@ -176,7 +176,7 @@ class InstallerForm : Form
         // After default handling, a hit-test message that reports the client area over the top 32
         // design pixels is changed to report the caption instead. This lets the borderless window
         // be dragged by its title strip.
-        if (m.Msg == 0x84 && (int)m.Result == 1 && PointToClient(new Point(m.LParam.ToInt32())).Y < 32f * CurrentDpi / 96f) m.Result = new IntPtr(2);
+        if (m.Msg == 0x84 && (int)m.Result == 1 && PointToClient(new Point(unchecked((int)m.LParam.ToInt64()))).Y < 32f * CurrentDpi / 96f) m.Result = new IntPtr(2);
     }
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -293,7 +293,7 @@ class InstallerForm : Form
                 if (config.product == "user")
                     await InstallUser(extracted);
                 else
-                    await Task.Run(() => InstallOperations(extracted, installPath.Text, shortcut.Checked));
+                { var destination = installPath.Text; var desktop = shortcut.Checked; await Task.Run(() => InstallOperations(extracted, destination, desktop)); }
                 Report(100, "安装完成"); done = true; action.Text = "完成"; action.Enabled = true;
                 // The cache is removed only after success, and errors are ignored. A failed run
                 // keeps the verified archive for the next retry.
@@ -533,8 +533,8 @@ class InstallerForm : Form
         // The parent of the extracted folder is the cache directory, so the temporary directory
         // matches the one used by the interactive hand-off.
         InstallerStorage.ConfigureTemporaryDirectory(info, InstallerStorage.TemporaryDirectory(Path.GetDirectoryName(extracted)));
-        var p = System.Diagnostics.Process.Start(info); await Task.Run(() => p.WaitForExit());
-        if (p.ExitCode != 0) throw new Exception("安装未完成，可重新运行安装程序重试");
+        using (var p = System.Diagnostics.Process.Start(info)) { await Task.Run(() => p.WaitForExit());
+        if (p.ExitCode != 0) throw new Exception("安装未完成，可重新运行安装程序重试"); }
         // Outside acceptance mode, the location the setup program registered must contain the main
         // executable. Start Menu and Desktop shortcuts are then created and the program is
         // started.
@@ -544,7 +544,7 @@ class InstallerForm : Form
                 string location = key == null ? null : key.GetValue("InstallLocation") as string;
                 if (location == null || !File.Exists(Path.Combine(location, "客小工.exe"))) throw new Exception("未找到已安装的工某程序");
                 Shortcuts(Path.Combine(location, "客小工.exe"), "工某", location, true);
-                System.Diagnostics.Process.Start(Path.Combine(location, "客小工.exe"));
+                System.Diagnostics.Process.Start(Path.Combine(location, "客小工.exe"))?.Dispose();
             }
     }
     /// <summary>
