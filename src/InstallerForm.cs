@@ -107,7 +107,7 @@ class InstallerForm : Form
         string existing = null;
         // Reads the install location already registered under the edition's per-user uninstall
         // key. It becomes the default path and, for operations, locks the path.
-        using (var key = Registry.CurrentUser.OpenSubKey(c.product == "operations" ? @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations" : @"Software\Microsoft\Windows\CurrentVersion\Uninstall\6cfea8b6-f1a0-5857-841f-08d06fe5b00b"))
+        using (var key = Registry.CurrentUser.OpenSubKey(c.product == "operations" ? OperationsKey : @"Software\Microsoft\Windows\CurrentVersion\Uninstall\6cfea8b6-f1a0-5857-841f-08d06fe5b00b"))
             if (key != null) existing = key.GetValue("InstallLocation") as string;
         // Precedence: an acceptance root first (operations uses it directly, user nests three
         // folders below it), then the registered location, then Programs under
@@ -505,7 +505,7 @@ class InstallerForm : Form
             if (Directory.Exists(destination)) Directory.Delete(destination, true);
             // Requires the total uncompressed size plus a 64 MiB margin on the parent of the
             // destination.
-            InstallerStorage.RequireSpace(Path.GetDirectoryName(destination), checked(uncompressed + 64L * 1024 * 1024), "解压磁盘");
+            InstallerStorage.RequireSpace(Path.GetDirectoryName(destination), checked(uncompressed + InstallerStorage.Margin), "解压磁盘");
             Directory.CreateDirectory(destination);
             foreach (var entry in zip.Entries)
             {
@@ -573,7 +573,7 @@ class InstallerForm : Form
         long required = 0;
         foreach (var file in Directory.GetFiles(extracted, "*", SearchOption.AllDirectories)) required = checked(required + new FileInfo(file).Length);
         // Space needed is the payload size plus this executable plus a 64 MiB margin.
-        required = checked(required + new FileInfo(System.Windows.Forms.Application.ExecutablePath).Length + 64L * 1024 * 1024);
+        required = checked(required + new FileInfo(System.Windows.Forms.Application.ExecutablePath).Length + InstallerStorage.Margin);
         InstallerStorage.RequireSpace(Path.GetDirectoryName(destination), required, "安装磁盘");
         // Any running copy of the installed entry program is asked to exit before files are
         // touched.

@@ -10,7 +10,7 @@ static class InstallerStorage
     /// <summary>
     /// Every check leaves the same margin on top of the bytes it needs.
     /// </summary>
-    const long Margin = 64L * 1024 * 1024;
+    public const long Margin = 64L * 1024 * 1024;
     /// <summary>
     /// A folder beside the install folder, never inside it, because the operations edition moves that
     /// folder away. The name comes from the release alone, so a retry or a later run finds its archive.

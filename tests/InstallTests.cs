@@ -64,15 +64,14 @@ public class InstallTests
     [Fact]
     public void UninstallRemovesTheRegisteredFolderAndKey()
     {
-        const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations";
         using (var release = new Release("operations", null, new[] { Operations }))
         {
             var root = Path.Combine(release.folder, "accept");
             Assert.Equal(0, Ui.Run(() => new InstallerForm(release.Config("operations", root, Operations), true)));
-            using (var registered = Registry.CurrentUser.CreateSubKey(key)) registered.SetValue("InstallLocation", root);
+            using (var registered = Registry.CurrentUser.CreateSubKey(Release.OperationsKey)) registered.SetValue("InstallLocation", root);
             InstallerForm.UninstallOperations(Operations);
             Assert.False(Directory.Exists(root));
-            Assert.Null(Registry.CurrentUser.OpenSubKey(key));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Release.OperationsKey));
             Assert.Equal("未找到已安装的工某运维端", Assert.Throws<Exception>(() => InstallerForm.UninstallOperations(Operations)).Message);
         }
     }

@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 using Xunit;
 sealed class Release : IDisposable
 {
-    public const string UserKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\6cfea8b6-f1a0-5857-841f-08d06fe5b00b";
+    public const string UserKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\6cfea8b6-f1a0-5857-841f-08d06fe5b00b", OperationsKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations";
     public readonly string folder = Ui.TemporaryFolder(), zip;
     public string url;
     readonly List<string> lines = new List<string>();

@@ -5,13 +5,12 @@ using System.Windows.Forms;
 using Xunit;
 public class StartTests
 {
-    const string OperationsKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VeldaroOperations";
     [Fact]
     public void WindowShowsEditionVersionAndPathByPrecedence()
     {
         var root = Ui.TemporaryFolder();
         var registered = Path.Combine(root, "registered");
-        Registry.CurrentUser.DeleteSubKeyTree(OperationsKey, false);
+        Registry.CurrentUser.DeleteSubKeyTree(Release.OperationsKey, false);
         try
         {
             Ui.On(() =>
@@ -36,7 +35,7 @@ public class StartTests
                     Assert.True(Ui.Find<Button>(form, "更改").Enabled);
                 }
                 // A registered operations install becomes the path and locks it.
-                using (var key = Registry.CurrentUser.CreateSubKey(OperationsKey)) key.SetValue("InstallLocation", registered);
+                using (var key = Registry.CurrentUser.CreateSubKey(Release.OperationsKey)) key.SetValue("InstallLocation", registered);
                 using (var form = new InstallerForm(Ui.Config("operations", null), false))
                 {
                     Assert.Equal(registered, Ui.Find<TextBox>(form).Text);
@@ -45,6 +44,6 @@ public class StartTests
                 return 0;
             });
         }
-        finally { Registry.CurrentUser.DeleteSubKeyTree(OperationsKey, false); Directory.Delete(root, true); }
+        finally { Registry.CurrentUser.DeleteSubKeyTree(Release.OperationsKey, false); Directory.Delete(root, true); }
     }
 }
