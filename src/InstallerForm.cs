@@ -379,7 +379,6 @@ class InstallerForm : Form
     /// </summary>
     async Task Download(string target)
     {
-        Func<string> hashNow = null;
         if (File.Exists(target))
         {
             // A finished archive from an earlier run is reused only when both its size and hash
@@ -462,8 +461,8 @@ class InstallerForm : Form
                 }
                 // The whole partial file is hashed, so bad bytes anywhere in a resumed download
                 // are caught. A mismatch deletes the file and is not retried.
-                Report(74, "正在校验文件"); if (hashNow == null) hashNow = () => Hash(partial);
-                var observed = await Task.Run(hashNow); // keep the loading animation rendering
+                Report(74, "正在校验文件");
+                var observed = await Task.Run(() => Hash(partial)); // keep the loading animation rendering
                 if (!string.Equals(observed, config.sha256, StringComparison.OrdinalIgnoreCase)) { File.Delete(partial); throw new IntegrityException("安装包校验失败，请重新下载"); }
                 // The target name is assigned only after the hash has matched.
                 File.Move(partial, target);
