@@ -244,7 +244,7 @@ class InstallerForm : Form
             Directory.CreateDirectory(cacheDirectory);
             // The Local\ prefix scopes the mutex to the session. WaitOne(0) does not wait, so a
             // second installer for the same product fails at once.
-            using (var mutex = new System.Threading.Mutex(false, @"Local\VeldaroInstaller-" + config.product))
+            using (var mutex = new Mutex(false, @"Local\VeldaroInstaller-" + config.product))
             {
                 if (!mutex.WaitOne(0)) throw new Exception("另一个安装程序正在运行");
                 try
@@ -572,7 +572,7 @@ class InstallerForm : Form
         long required = 0;
         foreach (var file in Directory.GetFiles(extracted, "*", SearchOption.AllDirectories)) required = checked(required + new FileInfo(file).Length);
         // Space needed is the payload size plus this executable plus a 64 MiB margin.
-        required = checked(required + new FileInfo(System.Windows.Forms.Application.ExecutablePath).Length + InstallerStorage.Margin);
+        required = checked(required + new FileInfo(Application.ExecutablePath).Length + InstallerStorage.Margin);
         InstallerStorage.RequireSpace(Path.GetDirectoryName(destination), required, "安装磁盘");
         // Any running copy of the installed entry program is asked to exit before files are
         // touched.
@@ -586,7 +586,7 @@ class InstallerForm : Form
         foreach (var file in Directory.GetFiles(extracted, "*", SearchOption.AllDirectories)) File.Copy(file, Path.Combine(staged, file.Substring(extracted.Length + 1)), true);
         // This installer copies itself into the release as its uninstaller, which the registered
         // UninstallString runs with --uninstall.
-        File.Copy(System.Windows.Forms.Application.ExecutablePath, Path.Combine(staged, "卸载工某运维端.exe"), true);
+        File.Copy(Application.ExecutablePath, Path.Combine(staged, "卸载工某运维端.exe"), true);
         // The marker holds the installed version and allows this folder to be reused next time.
         File.WriteAllText(Path.Combine(staged, OperationsMarker), config.version);
         if (Directory.Exists(previous)) Directory.Delete(previous, true);
@@ -675,8 +675,7 @@ class InstallerForm : Form
         try { Type type = Type.GetTypeFromProgID("WScript.Shell"); dynamic shell = Activator.CreateInstance(type);
         // The Start Menu Programs folder is always used. The Desktop entry is skipped by comparing
         // paths when desktop is false.
-        var roots = ShortcutRoots();
-        foreach (var root in roots) { if (!desktop && root == Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)) continue; dynamic link = shell.CreateShortcut(Path.Combine(root, name + ".lnk")); link.TargetPath = executable; link.WorkingDirectory = directory; link.Save(); } } catch { }
+        foreach (var root in ShortcutRoots()) { if (!desktop && root == Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)) continue; dynamic link = shell.CreateShortcut(Path.Combine(root, name + ".lnk")); link.TargetPath = executable; link.WorkingDirectory = directory; link.Save(); } } catch { }
     }
     /// <summary>
     /// The folders that Shortcuts writes to and the uninstall clears: the Start Menu's Programs folder
