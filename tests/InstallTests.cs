@@ -10,7 +10,7 @@ using Xunit;
 public class InstallTests
 {
     const string Operations = "工某运维端.exe";
-    static readonly string[] Setup = { "setup.exe" };
+    internal static readonly string[] Setup = { "setup.exe" };
     internal static string Nested(string root) { return Path.Combine(root, "veldaro-windows-client-acceptance", "online-bootstrap", "install"); }
     [Fact]
     public void UserInteractiveHandsOffToSetupAndMirrorsItsExitCode()

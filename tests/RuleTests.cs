@@ -10,7 +10,6 @@ using Xunit;
 /// </summary>
 public class RuleTests
 {
-    static readonly string[] Setup = { "setup.exe" };
     static string Refusal(ReleaseConfig config)
     {
         Assert.Equal(1, Ui.Run(() => new InstallerForm(config, true)));
@@ -19,7 +18,7 @@ public class RuleTests
     [Fact]
     public void ManifestForAnotherReleaseAndPlainHttpOutsideAcceptanceAreRefused()
     {
-        using (var release = new Release("user", null, Setup))
+        using (var release = new Release("user", null, InstallTests.Setup))
         {
             var config = release.Config("user", Path.Combine(release.folder, "accept"), "setup.exe"); config.version = "1.4.3";
             Assert.Equal("安装版本与发布清单不一致，请重新获取安装程序", Refusal(config));
@@ -37,7 +36,7 @@ public class RuleTests
     [Fact]
     public void HashMismatchDeletesTheFileWithoutRetryAndAPartialFileIsResumed()
     {
-        using (var release = new Release("user", null, Setup))
+        using (var release = new Release("user", null, InstallTests.Setup))
         {
             var root = Path.Combine(release.folder, "accept");
             var config = release.Config("user", root, "setup.exe");
@@ -58,7 +57,7 @@ public class RuleTests
     [Fact]
     public void ArchiveWithAnEntryOutsideTheDestinationOrWithoutTheEntryProgramIsRefused()
     {
-        using (var outside = new Release("user", null, Setup, "../outside.txt"))
+        using (var outside = new Release("user", null, InstallTests.Setup, "../outside.txt"))
         {
             Assert.Equal("安装包包含无效路径", Refusal(outside.Config("user", Path.Combine(outside.folder, "accept"), "setup.exe")));
             Assert.Empty(Directory.GetFiles(outside.folder, "outside.txt", SearchOption.AllDirectories));

@@ -20,7 +20,7 @@ public class StartTests
                 {
                     Assert.Equal("工某用户端安装", form.Text);
                     Assert.Equal("用户端 · 1.4.2", Ui.Find<Label>(form, "用户端 · 1.4.2").Text);
-                    Assert.Equal(Path.Combine(root, "veldaro-windows-client-acceptance", "online-bootstrap", "install"), Ui.Find<TextBox>(form).Text);
+                    Assert.Equal(InstallTests.Nested(root), Ui.Find<TextBox>(form).Text);
                     Assert.False(Ui.Find<Button>(form, "更改").Enabled);
                 }
                 using (var form = new InstallerForm(Ui.Config("operations", root), true))
